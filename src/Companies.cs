@@ -904,7 +904,6 @@ namespace Sage.STO.WebServices.DataObjects
                DateTime dDateTimeTime = DateTime.Parse(dTime);
                DateTime dTimestamp = new DateTime(dDateTime.Year, dDateTime.Month, dDateTime.Day, dDateTimeTime.Hour, dDateTimeTime.Minute, dDateTimeTime.Second);
                token = dTimestamp.ToString();
-               target.Token = token;
 
                string accountType = ExtractAttributeValueFromTargetXml(targetXml, CHANGE_CRMTYPE);
                // An empty CRMType defaults to Strings.Customer, and an empty currency defaults to
@@ -932,6 +931,7 @@ namespace Sage.STO.WebServices.DataObjects
                ProcessStoPhones(targetXml, target, token);
                ProcessStoAddresses(targetXml, target, token);
                ProcessStoPeople(targetXml, target, ref token);
+               target.Token = token;
             }
             else
             {

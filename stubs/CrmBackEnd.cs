@@ -69,7 +69,7 @@ namespace Stubs
         {
             DateTime now = DateTime.Now;
             record.SetAttributeValue("DateStamp", now.ToString("yyyy-MM-dd"));
-            record.SetAttributeValue("TimeStamp", now.ToString("HH:mm:ss.fff"));
+            record.SetAttributeValue("TimeStamp", now.ToString("HH:mm:ss"));
             records[(string)record.Attribute("ID")] = record;
             return record;
         }
