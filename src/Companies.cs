@@ -219,11 +219,10 @@ namespace Sage.STO.WebServices.DataObjects
          foreach (DataChange dataChange in changes)
          {
 
-            // Processing stops at the first change whose entity is not "people". Changes that come
-            // after it in the list are never reached.
+            // A change whose entity is not "people" is skipped, and the loop moves on.
             if (dataChange.Entity.ToLower() != CHANGE_PEOPLE)
             {
-               break;
+               continue;
             }
 
             //we should always have a child person when people is passed
@@ -437,9 +436,13 @@ namespace Sage.STO.WebServices.DataObjects
             }
 
             //call the target XML
-            Sage.STO.WebServices.Framework.Messaging.SendMessage(UpdateTargetMessage
+            mrc = new Sage.Messaging.MessageResponseCollection(Sage.STO.WebServices.Framework.Messaging.SendMessage(UpdateTargetMessage
                , LibraryInformation
-               , targetXml);
+               , targetXml));
+            if (mrc.ErrorCount > 0)
+            {
+               throw new Exception(mrc.Errors.Item(0).Message);
+            }
 
             result.ERPID = ExtractAttributeValueFromTargetXml(targetXml, SageStoDataWrapper.CHANGE_PRIMARYKEY);
             result.Message = "Account processed.";

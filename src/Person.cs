@@ -636,6 +636,11 @@ namespace Sage.STO.WebServices.DataObjects
 
 
                 message = Framework.Messaging.SendMessage(UpdateTargetMessage, LibraryInformation, target);
+                responses = new MessageResponseCollection(message);
+                if (responses.ErrorCount > 0)
+                {
+                    throw new Exception(responses.Errors.Item(0).Message);
+                }
 
                 // The ERPID is read from the person record, which for a create holds the ID
                 // assigned by the insert.

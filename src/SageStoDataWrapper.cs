@@ -181,10 +181,9 @@ namespace Sage.STO.WebServices.DataObjects
                 // A null company name throws here, because Contains is called on the stored value.
                 if (!_companyName.Contains(@"\\") && !_companyName.Contains("//"))
                 {
-                    // String.Replace returns a new string and the result is discarded here, so the
-                    // stored company name stays exactly as it was assigned.
-                    _companyName.Replace(@"\", @"\\");
-                    _companyName.Replace("/", @"\\");
+                    // Single slashes and backslashes become escaped backslashes.
+                    _companyName = _companyName.Replace(@"\", @"\\");
+                    _companyName = _companyName.Replace("/", @"\\");
                 }
             }
         }
@@ -245,14 +244,13 @@ namespace Sage.STO.WebServices.DataObjects
 
             foreach (DataChange oChange in changes)
             {
-                // Processing stops at the first change that is not a phones entity; any changes
-                // after it in the list are skipped, not just that one.
+                // A change that is not a phones entity is skipped, and the loop moves on.
                 if (oChange.Entity.ToLower() != CHANGE_PHONES)
                 {
                     //
                     // REQ00135433: Ignore everything but phones.
                     //
-                    break;
+                    continue;
                 }
 
                 // The indexer throws KeyNotFoundException when the phone key is absent, so a
@@ -266,14 +264,13 @@ namespace Sage.STO.WebServices.DataObjects
                 // throws.
                 foreach (DataChange oPhonesChange in oChange.ChangeList[CHANGE_PHONE] as List<DataChange>)
                 {
-                    // The first entry that is not a phone ends the inner loop, so the phones that
-                    // follow it are left unprocessed.
+                    // An entry that is not a phone is skipped, and the phones after it are processed.
                     if (oPhonesChange.Entity.ToLower() != CHANGE_PHONE)
                     {
                         //
                         // REQ00135433: Ignore everything but phones.
                         //
-                        break;
+                        continue;
                     }
 
                     oPhonesValue = Utilities.GetNamedValue(CHANGE_PHONE_TYPE, oPhonesChange.ChangeList);
@@ -328,8 +325,8 @@ namespace Sage.STO.WebServices.DataObjects
                 List<ERPTransactionResult> lResults = new List<ERPTransactionResult>();
                 foreach (DataChange oChange in changes)
                 {
-                    // Unlike the phone handling, a change that is not an emails entity is logged
-                    // and skipped, and the loop moves on to the next change.
+                    // A change that is not an emails entity is logged and skipped, and the loop
+                    // moves on to the next change.
                     if (oChange.Entity.ToLower() != CHANGE_EMAILS)
                     {
                         //

@@ -38,12 +38,12 @@ namespace Stubs
 
                 string id = (string)parameter.Attribute("ID");
                 XElement record;
+                if ((messageName.StartsWith("Insert") || messageName.StartsWith("Update")) && string.IsNullOrEmpty((string)parameter.Attribute("Name")))
+                {
+                    return Error("A record needs a name.");
+                }
                 if (messageName.StartsWith("Insert"))
                 {
-                    if (string.IsNullOrEmpty((string)parameter.Attribute("Name")))
-                    {
-                        return Error("A record needs a name.");
-                    }
                     record = new XElement(parameter.Name, new XAttribute("ID", Guid.NewGuid().ToString()), parameter.Attribute("Name"),
                         BlankFields[parameter.Name.LocalName].Select(field => new XAttribute(field, "")));
                     return Success(Store(records, record));

@@ -19,15 +19,16 @@ namespace DataObjects.Tests
         [Fact]
         public void Create_InsertsCompanyWithPhonesAddressesEmailAndPeople()
         {
-            Companies companies = new Companies("user", "password", "CompaniesCreate");
+            Companies companies = new Companies("user", "password", "data/CompaniesCreate");
 
             ERPTransactionResult result = CreateCompany(companies, "Acme", "Currency", "CAD",
-                "phones", Group("phones", "phone", Change("phone", CreateTransaction, "type", "Business", "areacode", "604", "number", "5550100")),
+                "phones", Group("phones", "phone", Change("fax", CreateTransaction), Change("phone", CreateTransaction, "type", "Business", "areacode", "604", "number", "5550100"))
+                    .Prepend(Change("emails", Update)).ToList(),
                 "addresses", Group("addresses", "address", Change("address", Add, "PrimaryAddress", true, "AddressLine1", "1 Main St")),
                 "emails", Group("emails", "email", Change("email", CreateTransaction, "type", "Business", "EmailAddress", "info@acme.example")),
                 "people", Group("people", "person",
                     Change("person", Add, "ForeignID", "P1", "FirstName", "Ann", "LastName", "Lee"),
-                    Change("person", Add, "ForeignID", "P2", "FirstName", "Bob", "LastName", "Ray", "PrimaryPerson", true)));
+                    Change("person", Add, "ForeignID", "P2", "FirstName", "Bob", "LastName", "Ray", "PrimaryPerson", true)).Prepend(Change("emails", Update)).ToList());
 
             Assert.Equal(ERPTransactionStatusEnum.Success, result.Status);
             Guid.Parse(result.ERPID);
@@ -37,7 +38,8 @@ namespace DataObjects.Tests
             Guid.Parse(subResults[3].ERPID);
             Guid.Parse(subResults[4].ERPID);
 
-            ERPData company = Assert.Single(ReadBack(companies));
+            // The company name's separators become escaped backslashes, so both spellings name one store.
+            ERPData company = Assert.Single(ReadBack(new Companies("user", "password", @"data\CompaniesCreate")));
             Assert.Equal(result.ERPID, company.DataList["ID"]);
             Assert.Equal("Acme", company.DataList["Name"]);
             Assert.Equal("CAD", company.DataList["Currency"]);
@@ -81,6 +83,10 @@ namespace DataObjects.Tests
             Assert.Equal(new[] { "Cho", "Lee" }, Items(company, "people").Select(person => (string)person.DataList["LastName"]).OrderBy(name => name));
             Assert.Equal("Buyer", Item(company, "people", "ID", leeId).DataList["Title"]);
             Assert.Equal(true, Item(company, "people", "ID", leeId).DataList["PrimaryPerson"]);
+
+            ERPTransactionResult rejected = companies.Update(Change("Company", Update, "LocalID", id, "Name", ""), new CrudParameters());
+            Assert.Equal(ERPTransactionStatusEnum.Failed, rejected.Status);
+            Assert.Equal("A record needs a name.", rejected.Message);
         }
 
         [Fact]

@@ -64,6 +64,10 @@ namespace DataObjects.Tests
             ERPData read = Assert.Single(Items(Assert.Single(ReadBack(companies)), "people"));
             Assert.Equal("Manager", read.DataList["Title"]);
             Assert.Equal("Wu", read.DataList["LastName"]);
+
+            ERPTransactionResult rejected = person.Update(Change("Person", Update, "LocalID", id, "LastName", ""), new CrudParameters());
+            Assert.Equal(ERPTransactionStatusEnum.Failed, rejected.Status);
+            Assert.Equal("A record needs a name.", rejected.Message);
         }
 
         [Fact]
