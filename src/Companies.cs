@@ -160,9 +160,9 @@ namespace Sage.STO.WebServices.DataObjects
       {
          get
          {
-            string s = Sage.STO.WebServices.Framework.LibraryInformation.GetLibraryInformation(this.UserName, this.Password, this.CompanyName, "false");
+            string libraryInformation = Sage.STO.WebServices.Framework.LibraryInformation.GetLibraryInformation(this.UserName, this.Password, this.CompanyName, "false");
             Sage.STO.WebServices.Framework.Logger.Debug("Companies.LibraryInformation retrieved.");
-            return s;
+            return libraryInformation;
          }
       }
 
@@ -353,10 +353,10 @@ namespace Sage.STO.WebServices.DataObjects
             {
                // The name is required on create. Indexing a missing key throws, and the outer
                // catch logs the error and rethrows it.
-               string changeValueCREATEENTITYBYACCOUNTiNAME = dataChange.ChangeList[CHANGE_ACCOUNTNAME].ToString();
-               changeValueCREATEENTITYBYACCOUNTiNAME = TruncateIfNecessary(CHANGE_ACCOUNTNAME, changeValueCREATEENTITYBYACCOUNTiNAME);
+               string accountName = dataChange.ChangeList[CHANGE_ACCOUNTNAME].ToString();
+               accountName = TruncateIfNecessary(CHANGE_ACCOUNTNAME, accountName);
 
-               xmlResponse = Sage.STO.WebServices.Framework.Messaging.SendMessage(CreateTargetMessage, LibraryInformation, CreateTargetXmlAttributeValue(CHANGE_ACCOUNTNAME, changeValueCREATEENTITYBYACCOUNTiNAME));
+               xmlResponse = Sage.STO.WebServices.Framework.Messaging.SendMessage(CreateTargetMessage, LibraryInformation, CreateTargetXmlAttributeValue(CHANGE_ACCOUNTNAME, accountName));
 
                mrc = new Sage.Messaging.MessageResponseCollection(xmlResponse);
 
@@ -365,9 +365,9 @@ namespace Sage.STO.WebServices.DataObjects
                   // A failed insert returns Failed with the ERPID set to "N/A". No sub-items are
                   // processed.
                   result.ERPID = "N/A";
-                  result.Message = String.Format(Strings.CouldNotCreateCompany, changeValueCREATEENTITYBYACCOUNTiNAME);
+                  result.Message = String.Format(Strings.CouldNotCreateCompany, accountName);
                   result.Status = ERPTransactionStatusEnum.Failed;
-                  Logger.Error(String.Format(Strings.CouldNotCreateCompany, changeValueCREATEENTITYBYACCOUNTiNAME));
+                  Logger.Error(String.Format(Strings.CouldNotCreateCompany, accountName));
                   return result;
                }
             }

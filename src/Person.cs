@@ -130,9 +130,9 @@ namespace Sage.STO.WebServices.DataObjects
             {
                 // Library information is rebuilt on each access, so each message send here fetches
                 // it again.
-                string LibraryInformation = STO.WebServices.Framework.LibraryInformation.GetLibraryInformation(this.UserName, this.Password, this.CompanyName, "false");
+                string libraryInformation = STO.WebServices.Framework.LibraryInformation.GetLibraryInformation(this.UserName, this.Password, this.CompanyName, "false");
                 Logger.Debug("Persons.LibraryInformation retrieved.");
-                return LibraryInformation;
+                return libraryInformation;
             }
         }
 
@@ -381,13 +381,13 @@ namespace Sage.STO.WebServices.DataObjects
                     // successfully and its PrimaryContactID equals this person's ID. A person with
                     // no CompanyID, or whose company cannot be fetched, is reported as not
                     // primary.
-                    string GetCompanyResponse = Framework.Messaging.SendMessage("GetCompany", LibraryInformation, string.Format("<Company ID='{0}'/>", CompanyID));
-                    MessageResponseCollection MyCompanyResp = new MessageResponseCollection(GetCompanyResponse);
-                    if (MyCompanyResp.SuccessCount > 0)
+                    string companyResponse = Framework.Messaging.SendMessage("GetCompany", LibraryInformation, string.Format("<Company ID='{0}'/>", CompanyID));
+                    MessageResponseCollection companyResponses = new MessageResponseCollection(companyResponse);
+                    if (companyResponses.SuccessCount > 0)
                     {
-                        XmlDocument x = new XmlDocument();
-                        x.LoadXml(((IMessageResponse)MyCompanyResp.Successes.Item(0)).Xml);
-                        string companyTarget = x.DocumentElement.InnerXml;
+                        XmlDocument companyDocument = new XmlDocument();
+                        companyDocument.LoadXml(((IMessageResponse)companyResponses.Successes.Item(0)).Xml);
+                        string companyTarget = companyDocument.DocumentElement.InnerXml;
                         PrimaryPerson = (ExtractAttributeValueFromTargetXml(targetXml, "ID") == (ExtractAttributeValueFromTargetXml(companyTarget, "PrimaryContactID")));
                     }
                 }
