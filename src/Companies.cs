@@ -239,7 +239,7 @@ namespace Sage.STO.WebServices.DataObjects
                // Every child person is linked to the company by the key read from the current
                // target XML. The key is stamped into the person's change list before the person is
                // processed.
-               childChange.ChangeList["AccountID"]
+               childChange.ChangeList[Person.CHANGE_PERSON_ACCOUNTID]
                     = ExtractAttributeValueFromTargetXml(targetXml, SageStoDataWrapper.CHANGE_PRIMARYKEY);
                string primaryPerId = string.Empty;
                result = ProcessPerson(childChange, ref primaryPerId);
@@ -536,32 +536,32 @@ namespace Sage.STO.WebServices.DataObjects
          //Need the company id since the phones are updated seperately from the company but cannot be queried.
          string accountId = ExtractAttributeValueFromTargetXml(targetXml, SageStoDataWrapper.CHANGE_PRIMARYKEY);
 
-         phoneString = ExtractAttributeValueFromTargetXml(targetXml, "PrimaryPhone");
+         phoneString = ExtractAttributeValueFromTargetXml(targetXml, PRIMARY_PHONE);
          // areaCode and number are shared across all three parses. Whatever the parser leaves in
          // them goes straight into that entry.
          _phoneParser.ParsePhone(phoneString, ref areaCode, ref number);
          ERPData phoneData = new ERPData(token, ERPChangeTypeEnum.Add);
-         phoneData.DataList.Add("type", Strings.PhoneTypeBusiness);
+         phoneData.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeBusiness);
          phoneData.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
          phoneData.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
          phoneData.DataList.Add(CHANGE_PHONE_NUMBER, number);
          phoneData.DataList.Add(SageStoDataWrapper.CHANGE_PRIMARYKEY, String.Format("{0}-{1}", accountId, Strings.PhoneTypeBusiness));
          phones.Add(phoneData);
 
-         phoneString = ExtractAttributeValueFromTargetXml(targetXml, "PrimaryFax");
+         phoneString = ExtractAttributeValueFromTargetXml(targetXml, PRIMARY_FAX);
          _phoneParser.ParsePhone(phoneString, ref areaCode, ref number);
          phoneData = new ERPData(token, ERPChangeTypeEnum.Add);
-         phoneData.DataList.Add("type", Strings.PhoneTypeFax);
+         phoneData.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeFax);
          phoneData.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
          phoneData.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
          phoneData.DataList.Add(CHANGE_PHONE_NUMBER, number);
          phoneData.DataList.Add(SageStoDataWrapper.CHANGE_PRIMARYKEY, String.Format("{0}-{1}", accountId, Strings.PhoneTypeFax));
          phones.Add(phoneData);
 
-         phoneString = ExtractAttributeValueFromTargetXml(targetXml, "OtherPhone1");
+         phoneString = ExtractAttributeValueFromTargetXml(targetXml, OTHER_PHONE1);
          _phoneParser.ParsePhone(phoneString, ref areaCode, ref number);
          phoneData = new ERPData(token, ERPChangeTypeEnum.Add);
-         phoneData.DataList.Add("type", Strings.PhoneTypeMobile);
+         phoneData.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeMobile);
          phoneData.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
          phoneData.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
          phoneData.DataList.Add(CHANGE_PHONE_NUMBER, number);
@@ -728,7 +728,7 @@ namespace Sage.STO.WebServices.DataObjects
          string xmlResponse = "";
          // An empty identity or the all-zero sentinel "0,0,0,0,0,0,0,0" sends an empty parameter.
          // Any other value is wrapped as a DateTimeStampFilter and sent with GetTargetsMessage.
-         if (String.IsNullOrEmpty(lastIdentity) || lastIdentity.Equals("0,0,0,0,0,0,0,0"))
+         if (String.IsNullOrEmpty(lastIdentity) || lastIdentity.Equals(FIRSTTOKEN))
          {
             xmlResponse = Sage.STO.WebServices.Framework.Messaging.SendMessage(GetTargetsMessage
                , LibraryInformation
@@ -801,17 +801,17 @@ namespace Sage.STO.WebServices.DataObjects
                   {
                      // An address flagged PrimaryAddress goes to the Street fields, whatever its
                      // Type.
-                     if (oAddressChange.ChangeList.ContainsKey("PrimaryAddress")
-                         && System.Convert.ToBoolean(oAddressChange.ChangeList["PrimaryAddress"]))
+                     if (oAddressChange.ChangeList.ContainsKey(Address.CHANGE_PRIMARYADDRESS)
+                         && System.Convert.ToBoolean(oAddressChange.ChangeList[Address.CHANGE_PRIMARYADDRESS]))
                      {
                         r = ProcessAddressFields(ref targetXml, oAddressChange, "Street");
                      }
                      else
                      {
                         //map additional sub addresses here
-                        if (oAddressChange.ChangeList.ContainsKey("Type"))
+                        if (oAddressChange.ChangeList.ContainsKey(Address.CHANGE_ADDRESSTYPE))
                         {
-                           switch (oAddressChange.ChangeList["Type"].ToString().ToLower())
+                           switch (oAddressChange.ChangeList[Address.CHANGE_ADDRESSTYPE].ToString().ToLower())
                            {
                               case "shipping":
                                  {
@@ -958,19 +958,19 @@ namespace Sage.STO.WebServices.DataObjects
          ERPData addressChange = new ERPData(token, ERPChangeTypeEnum.Add);
          addressChange.DataList.Add(CHANGE_PRIMARYKEY, primaryKey);
 
-         string type = ExtractAttributeValueFromTargetXml(targetXml, "Type").ToLower();
+         string type = ExtractAttributeValueFromTargetXml(targetXml, Address.CHANGE_ADDRESSTYPE).ToLower();
          // PrimaryAddress is true only for the "street" type. The type is lower-cased before it is
          // stored.
-         addressChange.DataList.Add("PrimaryAddress", ("street" == type));
-         addressChange.DataList.Add("Type", type);
-         addressChange.DataList.Add(Address.CHANGE_ADDRESS1, ExtractAttributeValueFromTargetXml(targetXml, "Address1"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESS2, ExtractAttributeValueFromTargetXml(targetXml, "Address2"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESS3, ExtractAttributeValueFromTargetXml(targetXml, "Address3"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESS4, ExtractAttributeValueFromTargetXml(targetXml, "Address4"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESSCITY, ExtractAttributeValueFromTargetXml(targetXml, "City"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESSSTATE, ExtractAttributeValueFromTargetXml(targetXml, "State"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESSPOSTCODE, ExtractAttributeValueFromTargetXml(targetXml, "PostalCode"));
-         addressChange.DataList.Add(Address.CHANGE_ADDRESSCOUNTRY, ExtractAttributeValueFromTargetXml(targetXml, "Country"));
+         addressChange.DataList.Add(Address.CHANGE_PRIMARYADDRESS, ("street" == type));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESSTYPE, type);
+         addressChange.DataList.Add(Address.CHANGE_ADDRESS1, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS1));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESS2, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS2));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESS3, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS3));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESS4, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS4));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESSCITY, ExtractAttributeValueFromTargetXml(targetXml, Address.CITY));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESSSTATE, ExtractAttributeValueFromTargetXml(targetXml, Address.STATE));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESSPOSTCODE, ExtractAttributeValueFromTargetXml(targetXml, Address.POSTAL_CODE));
+         addressChange.DataList.Add(Address.CHANGE_ADDRESSCOUNTRY, ExtractAttributeValueFromTargetXml(targetXml, Address.COUNTRY));
 
          return addressChange;
       }

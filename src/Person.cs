@@ -293,8 +293,8 @@ namespace Sage.STO.WebServices.DataObjects
                         // person's Business address fields. Any other address gets a Skipped
                         // result. Missing IDs are filled with new GUIDs so the result always has a
                         // ForeignID and ERPID.
-                        if (oAddressChange.ChangeList.ContainsKey("PrimaryAddress")
-                            && Convert.ToBoolean(oAddressChange.ChangeList["PrimaryAddress"]))
+                        if (oAddressChange.ChangeList.ContainsKey(Address.CHANGE_PRIMARYADDRESS)
+                            && Convert.ToBoolean(oAddressChange.ChangeList[Address.CHANGE_PRIMARYADDRESS]))
                         {
                             tResult = ProcessAddressFields(ref targetXml, oAddressChange, "Business");
                         }
@@ -336,17 +336,17 @@ namespace Sage.STO.WebServices.DataObjects
             string type = ExtractAttributeValueFromTargetXml(targetXml, CHANGE_PERSON_TYPE).ToLower();
             // When reading back, the address is marked primary only when the stored Type is
             // "business", matched case-insensitively through the lower-cased type.
-            changes.DataList.Add("PrimaryAddress", (("business" == type) ? true : false));
+            changes.DataList.Add(Address.CHANGE_PRIMARYADDRESS, (("business" == type) ? true : false));
 
             changes.DataList.Add(CHANGE_PERSON_TYPE, type);
-            changes.DataList.Add(Address.CHANGE_ADDRESS1, ExtractAttributeValueFromTargetXml(targetXml, "Address1"));
-            changes.DataList.Add(Address.CHANGE_ADDRESS2, ExtractAttributeValueFromTargetXml(targetXml, "Address2"));
-            changes.DataList.Add(Address.CHANGE_ADDRESS3, ExtractAttributeValueFromTargetXml(targetXml, "Address3"));
-            changes.DataList.Add(Address.CHANGE_ADDRESS4, ExtractAttributeValueFromTargetXml(targetXml, "Address4"));
-            changes.DataList.Add(Address.CHANGE_ADDRESSCITY, ExtractAttributeValueFromTargetXml(targetXml, "City"));
-            changes.DataList.Add(Address.CHANGE_ADDRESSSTATE, ExtractAttributeValueFromTargetXml(targetXml, "State"));
-            changes.DataList.Add(Address.CHANGE_ADDRESSPOSTCODE, ExtractAttributeValueFromTargetXml(targetXml, "PostalCode"));
-            changes.DataList.Add(Address.CHANGE_ADDRESSCOUNTRY, ExtractAttributeValueFromTargetXml(targetXml, "Country"));
+            changes.DataList.Add(Address.CHANGE_ADDRESS1, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS1));
+            changes.DataList.Add(Address.CHANGE_ADDRESS2, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS2));
+            changes.DataList.Add(Address.CHANGE_ADDRESS3, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS3));
+            changes.DataList.Add(Address.CHANGE_ADDRESS4, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS4));
+            changes.DataList.Add(Address.CHANGE_ADDRESSCITY, ExtractAttributeValueFromTargetXml(targetXml, Address.CITY));
+            changes.DataList.Add(Address.CHANGE_ADDRESSSTATE, ExtractAttributeValueFromTargetXml(targetXml, Address.STATE));
+            changes.DataList.Add(Address.CHANGE_ADDRESSPOSTCODE, ExtractAttributeValueFromTargetXml(targetXml, Address.POSTAL_CODE));
+            changes.DataList.Add(Address.CHANGE_ADDRESSCOUNTRY, ExtractAttributeValueFromTargetXml(targetXml, Address.COUNTRY));
 
             return changes;
         }
@@ -388,7 +388,7 @@ namespace Sage.STO.WebServices.DataObjects
                         XmlDocument companyDocument = new XmlDocument();
                         companyDocument.LoadXml(((IMessageResponse)companyResponses.Successes.Item(0)).Xml);
                         string companyTarget = companyDocument.DocumentElement.InnerXml;
-                        PrimaryPerson = (ExtractAttributeValueFromTargetXml(targetXml, "ID") == (ExtractAttributeValueFromTargetXml(companyTarget, "PrimaryContactID")));
+                        PrimaryPerson = (ExtractAttributeValueFromTargetXml(targetXml, CHANGE_PERSON_ID) == (ExtractAttributeValueFromTargetXml(companyTarget, "PrimaryContactID")));
                     }
                 }
 
@@ -450,7 +450,7 @@ namespace Sage.STO.WebServices.DataObjects
             _phoneParser.ParsePhone(numberString, ref areaCode, ref number);
 
             ERPData phone = new ERPData(token, ERPChangeTypeEnum.Person);
-            phone.DataList.Add("type", Strings.PhoneTypeBusiness);
+            phone.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeBusiness);
             phone.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
             phone.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
             phone.DataList.Add(CHANGE_PHONE_NUMBER, number);
@@ -464,7 +464,7 @@ namespace Sage.STO.WebServices.DataObjects
             _phoneParser.ParsePhone(numberString, ref areaCode, ref number);
 
             phone = new ERPData(token, ERPChangeTypeEnum.Person);
-            phone.DataList.Add("type", Strings.PhoneTypeFax);
+            phone.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeFax);
             phone.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
             phone.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
             phone.DataList.Add(CHANGE_PHONE_NUMBER, number);
@@ -475,7 +475,7 @@ namespace Sage.STO.WebServices.DataObjects
             _phoneParser.ParsePhone(numberString, ref areaCode, ref number);
 
             phone = new ERPData(token, ERPChangeTypeEnum.Person);
-            phone.DataList.Add("type", Strings.PhoneTypeMobile);
+            phone.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeMobile);
             phone.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
             phone.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
             phone.DataList.Add(CHANGE_PHONE_NUMBER, number);
@@ -487,7 +487,7 @@ namespace Sage.STO.WebServices.DataObjects
             _phoneParser.ParsePhone(numberString, ref areaCode, ref number);
 
             phone = new ERPData(token, ERPChangeTypeEnum.Person);
-            phone.DataList.Add("type", Strings.PhoneTypeHome);
+            phone.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypeHome);
             phone.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
             phone.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
             phone.DataList.Add(CHANGE_PHONE_NUMBER, number);
@@ -498,7 +498,7 @@ namespace Sage.STO.WebServices.DataObjects
             _phoneParser.ParsePhone(numberString, ref areaCode, ref number);
 
             phone = new ERPData(token, ERPChangeTypeEnum.Person);
-            phone.DataList.Add("type", Strings.PhoneTypePager);
+            phone.DataList.Add(CHANGE_PHONE_TYPE, Strings.PhoneTypePager);
             phone.DataList.Add(CHANGE_PHONE_COUNTRYCODE, "");
             phone.DataList.Add(CHANGE_PHONE_AREACODE, areaCode);
             phone.DataList.Add(CHANGE_PHONE_NUMBER, number);
