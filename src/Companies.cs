@@ -389,7 +389,7 @@ namespace Sage.STO.WebServices.DataObjects
             }
 
             XmlDocument xmlResponseDocument = new XmlDocument();
-            xmlResponseDocument.LoadXml(((Sage.Messaging.IMessageResponse)mrc.Successes.Item(0)).Xml);
+            xmlResponseDocument.LoadXml(mrc.Successes.Item(0).Xml);
 
             // All edits below are made to this inner XML string. It is then sent in a single
             // update message, so the order of the steps only affects which values end up in it.
@@ -751,7 +751,7 @@ namespace Sage.STO.WebServices.DataObjects
             //Process the response xml into a targets collection.
 
             XmlDocument xmlResponseDocument = new XmlDocument();
-            xmlResponseDocument.LoadXml(((Sage.Messaging.IMessageResponse)mrc.Successes.Item(0)).Xml);
+            xmlResponseDocument.LoadXml(mrc.Successes.Item(0).Xml);
 
             // The response is unwrapped twice. The document is reloaded from the inner XML of its
             // root, so the company nodes become the children of the new document element. Loading

@@ -336,7 +336,7 @@ namespace Sage.STO.WebServices.DataObjects
             string type = ExtractAttributeValueFromTargetXml(targetXml, CHANGE_PERSON_TYPE).ToLower();
             // When reading back, the address is marked primary only when the stored Type is
             // "business", matched case-insensitively through the lower-cased type.
-            changes.DataList.Add(Address.CHANGE_PRIMARYADDRESS, (("business" == type) ? true : false));
+            changes.DataList.Add(Address.CHANGE_PRIMARYADDRESS, ("business" == type));
 
             changes.DataList.Add(CHANGE_PERSON_TYPE, type);
             changes.DataList.Add(Address.CHANGE_ADDRESS1, ExtractAttributeValueFromTargetXml(targetXml, Address.ADDRESS1));
@@ -386,7 +386,7 @@ namespace Sage.STO.WebServices.DataObjects
                     if (companyResponses.SuccessCount > 0)
                     {
                         XmlDocument companyDocument = new XmlDocument();
-                        companyDocument.LoadXml(((IMessageResponse)companyResponses.Successes.Item(0)).Xml);
+                        companyDocument.LoadXml(companyResponses.Successes.Item(0).Xml);
                         string companyTarget = companyDocument.DocumentElement.InnerXml;
                         PrimaryPerson = (ExtractAttributeValueFromTargetXml(targetXml, CHANGE_PERSON_ID) == (ExtractAttributeValueFromTargetXml(companyTarget, "PrimaryContactID")));
                     }
@@ -609,7 +609,7 @@ namespace Sage.STO.WebServices.DataObjects
                 }
 
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(((IMessageResponse)responses.Successes.Item(0)).Xml);
+                doc.LoadXml(responses.Successes.Item(0).Xml);
                 string target = doc.DocumentElement.InnerXml;
 
                 ProcessPerson(ref target, dataChange, processed, ref primaryPersonId);
